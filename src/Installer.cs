@@ -111,7 +111,7 @@ namespace RalneTec {
       Supervise.Ensure(c);
     }
 
-    static void RegisterKeeper(Config c, string exe) {
+    internal static void RegisterKeeper(Config c, string exe) {
       if (string.IsNullOrEmpty(c.KeeperTask)) return;
       // Through the Task Scheduler COM interface, and schtasks where that fails.
       try {

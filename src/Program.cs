@@ -109,7 +109,7 @@ namespace RalneTec {
             return result.Ok ? 0 : 1;
         }
 
-        private static void Print(object value) {
+        internal static void Print(object value) {
             // UTF-8 without a byte order mark, written straight to the raw stream so console
             // encoding cannot alter the JSON.
             byte[] json = new UTF8Encoding(false)

@@ -418,4 +418,33 @@ static class Schtasks {
         return Run("/Create /F /SC MINUTE /MO 1 /TN " + Control.Quote(name) + " /TR \"" + tr + "\" /IT /RL LIMITED", out ignored) == 0;
     }
 }
+
+/* The Windows service pieces, through the Service Control Manager. */
+static class Services {
+    public static bool Running(string name) {
+        if (string.IsNullOrEmpty(name)) return false;
+        try {
+            using (var s = new ServiceController(name)) return s.Status == ServiceControllerStatus.Running;
+        } catch (InvalidOperationException) { return false; /* no such service */ }
+    }
+
+    public static bool Set(string name, bool on, int seconds) {
+        var want = on ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+        try {
+            using (var s = new ServiceController(name)) {
+                if (s.Status != want) {
+                    if (on) s.Start(); else s.Stop();
+                }
+                s.WaitForStatus(want, TimeSpan.FromSeconds(seconds));
+                return true;
+            }
+        } catch (InvalidOperationException e) {
+            Log.Write("service " + name + " is missing or refused " + (on ? "start" : "stop") + ": " + e.Message);
+            return false;
+        } catch (System.ServiceProcess.TimeoutException) {
+            Log.Write("service " + name + " did not " + (on ? "start" : "stop") + " within " + seconds + "s");
+            return false;
+        }
+    }
+}
 }

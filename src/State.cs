@@ -33,7 +33,7 @@ namespace RalneTec {
             // StaleSeconds of 10 rejects a beat written 10 s or more ago.
             fresh = process != null && DateTime.UtcNow.Ticks
                 - Json.Number(beat, "at") < TimeSpan.FromSeconds(c.StaleSeconds).Ticks;
-            shown = fresh && Json.Flag(beat, "iconShown");
+            shown = fresh && Json.Flag(beat, "iconShown", false);
             // The process is returned even when its beat is stale, so the keeper can end a hung
             // tray.
             return process;
@@ -261,6 +261,31 @@ namespace RalneTec {
         public static void Show(Config c, string text) {
             File.WriteAllText(c.State("alert.txt"), text);
             Supervise.Launch(c, System.Windows.Forms.Application.ExecutablePath, "alert");
+        }
+    }
+
+    internal static class Wait {
+        // Polls rather than blocks, so any condition can be waited on; true as soon as it holds.
+        public static bool Until(Func<bool> condition, int seconds) {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition()) {
+                if (DateTime.UtcNow >= end) return false;
+                Thread.Sleep(250);
+            }
+            return true;
+        }
+    }
+
+    internal static class Names {
+        // One name per install and purpose: every copy that loads the same settings shares the
+        // state directory, so a digest of it tells installs apart and keeps backslashes out.
+        public static string For(Config c, string what) {
+            using (var sha = System.Security.Cryptography.SHA256.Create()) {
+                byte[] digest = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(
+                    c.StateDir.ToLowerInvariant()));
+                return "Local\\RalneTec-" + what + "-"
+                    + BitConverter.ToString(digest, 0, 8).Replace("-", "");
+            }
         }
     }
 }

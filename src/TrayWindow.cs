@@ -62,7 +62,8 @@ namespace RalneTec {
         public TrayWindow(Config c) {
             config = c;
             // A hidden message-only window is all the icon needs to receive callbacks.
-            CreateHandle(new CreateParams());
+            // The empty caption is for Mono, whose WinForms cannot create a window with none.
+            CreateHandle(new CreateParams { Caption = "" });
             // The app's own taltelio.ico, else the stock application icon.
             string asset = Path.Combine(Path.GetDirectoryName(
                 System.Windows.Forms.Application.ExecutablePath), "taltelio.ico");
@@ -235,7 +236,9 @@ namespace RalneTec {
             if (added) Shell_NotifyIcon(Delete, ref data);
             // Deleting the heartbeat makes the keeper see no tray instead of a stale one.
             File.Delete(config.State("tray-heartbeat.json"));
-            DestroyHandle();
+            // Mono's WinForms takes every window for a control's and throws here; the window
+            // then goes with the process.
+            try { DestroyHandle(); } catch (InvalidCastException) { }
         }
     }
 }
