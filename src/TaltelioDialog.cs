@@ -26,30 +26,30 @@ namespace RalneTec {
         private TaltelioDialog(string title, string text, string yes, string no) {
             Text = title;
             TopMost = true;
-            ShowInTaskbar = true;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            Padding = new Padding(12);
-            FlowLayoutPanel buttons = new FlowLayoutPanel {
-                FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Bottom, AutoSize = true
-            };
-            // RightToLeft puts the first button added on the right, where the answer goes.
-            if (no != null) buttons.Controls.Add(Answer(no, DialogResult.No));
+            // Laid out by hand, sized to the text, which wraps at 420 pixels.
+            Size textSize = TextRenderer.MeasureText(text, Font, new Size(420, 0), TextFormatFlags.WordBreak);
+            Controls.Add(new Label { Text = text, Location = new Point(12, 12), Size = textSize });
             Button first = Answer(yes, no == null ? DialogResult.OK : DialogResult.Yes);
-            buttons.Controls.Add(first);
+            Button second = no == null ? null : Answer(no, DialogResult.No);
+            int width = first.Width + (second == null ? 0 : second.Width + 6);
+            ClientSize = new Size(System.Math.Max(textSize.Width, width) + 24, textSize.Height + first.Height + 36);
+            // The answers sit at the bottom right, the first on the left.
+            int x = ClientSize.Width - 12 - width, y = ClientSize.Height - 12 - first.Height;
+            first.Location = new Point(x, y);
+            Controls.Add(first);
+            if (second != null) {
+                second.Location = new Point(x + first.Width + 6, y);
+                Controls.Add(second);
+            }
             AcceptButton = first;
-            Controls.Add(new Label {
-                Text = text, AutoSize = true, Dock = DockStyle.Top,
-                MaximumSize = new Size(420, 0), Padding = new Padding(0, 0, 0, 12)
-            });
-            Controls.Add(buttons);
         }
 
         private static Button Answer(string text, DialogResult result) {
-            return new Button { Text = text, DialogResult = result, AutoSize = true };
+            Size size = TextRenderer.MeasureText(text, System.Windows.Forms.Control.DefaultFont);
+            return new Button { Text = text, DialogResult = result, Size = new Size(System.Math.Max(75, size.Width + 24), 26) };
         }
     }
 }
