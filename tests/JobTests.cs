@@ -223,6 +223,10 @@ namespace RalneTec.Tests {
                 Assert.Equal(0, r.Code);
                 Assert.Equal("", r.Err);
                 Assert.False(rig.Exists("st/tray-heartbeat.json"));
+
+                // Stopped with nothing running, it leaves by itself after three ticks.
+                rig.Write("st/stopped.json", "{\"reason\":\"quit\"}");
+                Assert.Equal(0, rig.Finish(rig.Start("tray", "mono", rig.Exe, "tray", "--config", rig.ConfigPath), "tray", 10).Code);
             }
         }
 
