@@ -79,7 +79,7 @@ namespace RalneTec.Tests {
                 Host(rig, port);
                 var listener = Rig.Listener(port);
                 try {
-                    Assert.True(Rig.Eventually(() => Rig.Listening(port)));
+                    Assert.True(Wait.Until(() => Rig.Listening(port), 15));
                     var r = rig.Run("status");
                     Assert.Equal(0, r.Code);
                     Assert.StartsWith("{\"host\":true,", r.Out);
@@ -101,7 +101,7 @@ namespace RalneTec.Tests {
                 Assert.False(rig.Exists("h/taltelio-stopped.json"));
                 Assert.True(rig.TaskEnabled("TWatchdog"));
                 Assert.Equal("Running", File.ReadAllText(rig.ServicePath("TDb")));
-                Assert.True(Rig.Eventually(() => Rig.Listening(port)));
+                Assert.True(Wait.Until(() => Rig.Listening(port), 15));
                 Assert.Equal(0, rig.Run("quit").Code);
             }
         }
@@ -126,7 +126,7 @@ namespace RalneTec.Tests {
                 var listener = Rig.Listener(port);
                 var recorded = Process.Start("sleep", "60");
                 rig.Write("st/run/build.json", "{\"pid\":" + recorded.Id + ",\"started\":" + Procs.StartTicks(recorded) + ",\"kind\":\"build\"}");
-                Assert.True(Rig.Eventually(() => Rig.Listening(port)));
+                Assert.True(Wait.Until(() => Rig.Listening(port), 15));
 
                 var me = Process.GetCurrentProcess();
                 rig.Write("release.json", "{\"pid\":" + me.Id + ",\"started\":" + Procs.StartTicks(me) + "}");
@@ -217,7 +217,7 @@ namespace RalneTec.Tests {
             using (var rig = new Rig()) {
                 rig.Write("st/config.json", "{\"role\":\"client\",\"keeperTask\":\"\"}");
                 var tray = rig.Start("tray", "mono", rig.Exe, "tray", "--config", rig.ConfigPath);
-                Assert.True(Rig.Eventually(() => (rig.Read("st/tray-heartbeat.json") ?? "").Contains("\"iconShown\":true")));
+                Assert.True(Wait.Until(() => (rig.Read("st/tray-heartbeat.json") ?? "").Contains("\"iconShown\":true"), 15));
                 File.WriteAllText(Path.Combine(rig.State, "tray-exit"), "test");
                 var r = rig.Finish(tray, "tray", 2);
                 Assert.Equal(0, r.Code);
@@ -249,7 +249,7 @@ namespace RalneTec.Tests {
                 rig.Write("st/config.json", "{\"role\":\"client\"}");
                 rig.Write("st/alert.txt", "Its tray icon could not be shown.");
                 var alert = rig.Start("alert", "mono", rig.Exe, "alert", "--config", rig.ConfigPath);
-                Assert.True(Rig.Eventually(() => X("xdotool", "search --name 'Its tray icon could not be shown.'").Length > 0));
+                Assert.True(Wait.Until(() => X("xdotool", "search --name 'Its tray icon could not be shown.'").Length > 0, 15));
                 var ok = X("xdotool", "search --name ^OK$").Trim();
                 X("xdotool", "mousemove --window " + ok + " 5 5 click 1");
                 Assert.Equal(0, rig.Finish(alert, "alert", 10).Code);

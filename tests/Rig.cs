@@ -100,15 +100,6 @@ namespace RalneTec.Tests {
                 "-m http.server " + port + " --bind 127.0.0.1") { UseShellExecute = false, RedirectStandardError = true });
         }
 
-        public static bool Eventually(Func<bool> condition, int seconds = 15) {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition()) {
-                if (DateTime.UtcNow > end) return false;
-                Thread.Sleep(200);
-            }
-            return true;
-        }
-
         // The keeper and tray that a job started are asked to leave, then ended with whatever
         // else still runs from this folder.
         public void Dispose() {

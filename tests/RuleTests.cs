@@ -9,9 +9,12 @@ namespace RalneTec.Tests {
     // The rules the jobs rest on, called in this process; schtasks.exe is found on PATH and keeps
     // its tasks under the rig's home.
     public class RuleTests {
+        static RuleTests() {
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Rig.Repo, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        }
+
         static Config Load(Rig rig, string json) {
             rig.Write("st/config.json", json);
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(Rig.Repo, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("RALNETEC_TASKS", Path.Combine(rig.Home, ".ralnetec", "tasks"));
             return Config.Load(rig.ConfigPath);
         }
