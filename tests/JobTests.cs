@@ -216,7 +216,7 @@ namespace RalneTec.Tests {
         public void TrayShowsItsIconAndLeavesWhenAsked() {
             using (var rig = new Rig()) {
                 rig.Write("st/config.json", "{\"role\":\"client\",\"keeperTask\":\"\"}");
-                var tray = rig.Start("tray", "mono", rig.Exe, "tray", "--config", rig.ConfigPath);
+                var tray = rig.Program("tray", "tray");
                 Assert.True(Wait.Until(() => (rig.Read("st/tray-heartbeat.json") ?? "").Contains("\"iconShown\":true"), 15));
                 File.WriteAllText(Path.Combine(rig.State, "tray-exit"), "test");
                 var r = rig.Finish(tray, "tray", 2);
@@ -226,7 +226,7 @@ namespace RalneTec.Tests {
 
                 // Stopped with nothing running, it leaves by itself after three ticks.
                 rig.Write("st/stopped.json", "{\"reason\":\"quit\"}");
-                Assert.Equal(0, rig.Finish(rig.Start("tray", "mono", rig.Exe, "tray", "--config", rig.ConfigPath), "tray", 10).Code);
+                Assert.Equal(0, rig.Finish(rig.Program("tray", "tray"), "tray", 10).Code);
             }
         }
 
@@ -236,7 +236,7 @@ namespace RalneTec.Tests {
                 rig.Task("K", "/bin/true");
                 rig.Write("st/config.json", "{\"role\":\"client\",\"keeperTask\":\"K\"}");
                 rig.Write("st/stopped.json", "{\"reason\":\"quit\"}");
-                var keeper = rig.Start("keeper", "mono", rig.Exe, "keeper", "--config", rig.ConfigPath);
+                var keeper = rig.Program("keeper", "keeper");
                 Assert.Equal(0, rig.Finish(keeper, "keeper", 15).Code);
                 Assert.False(rig.Exists("st/keeper-heartbeat.json"));
                 Assert.False(rig.TaskEnabled("K"));
@@ -248,7 +248,7 @@ namespace RalneTec.Tests {
             using (var rig = new Rig()) {
                 rig.Write("st/config.json", "{\"role\":\"client\"}");
                 rig.Write("st/alert.txt", "Its tray icon could not be shown.");
-                var alert = rig.Start("alert", "mono", rig.Exe, "alert", "--config", rig.ConfigPath);
+                var alert = rig.Program("alert", "alert");
                 Assert.True(Wait.Until(() => X("xdotool", "search --name 'Its tray icon could not be shown.'").Length > 0, 15));
                 var ok = X("xdotool", "search --name ^OK$").Trim();
                 X("xdotool", "mousemove --window " + ok + " 5 5 click 1");

@@ -61,10 +61,12 @@ namespace RalneTec.Tests {
             return new Result { Code = p.ExitCode, Out = Read(name + ".out"), Err = Read(name + ".err") };
         }
 
-        public Result Run(params string[] args) {
-            var p = Start("run", new[] { "mono", Exe }.Concat(args).Concat(new[] { "--config", ConfigPath }).ToArray());
-            return Finish(p, "run");
+        // The built program on this rig's settings, its output under name.
+        public Process Program(string name, params string[] args) {
+            return Start(name, new[] { "mono", Exe }.Concat(args).Concat(new[] { "--config", ConfigPath }).ToArray());
         }
+
+        public Result Run(params string[] args) { return Finish(Program("run", args), "run"); }
 
         public Result Schtasks(params string[] args) {
             return Finish(Start("schtasks", new[] { "mono", Path.Combine(Repo, "stubs", "bin", "schtasks.exe") }.Concat(args).ToArray()), "schtasks");
