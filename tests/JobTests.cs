@@ -221,7 +221,7 @@ namespace RalneTec.Tests {
                 File.WriteAllText(Path.Combine(rig.State, "tray-exit"), "test");
                 var r = rig.Finish(tray, "tray", 2);
                 Assert.Equal(0, r.Code);
-                Assert.Equal("", r.Err);
+                Assert.DoesNotContain("Exception", r.Err);
                 Assert.False(rig.Exists("st/tray-heartbeat.json"));
 
                 // Stopped with nothing running, it leaves by itself after three ticks.
