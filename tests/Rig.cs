@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Threading;
 using Xunit;
 
 namespace RalneTec.Tests {
@@ -102,12 +101,8 @@ namespace RalneTec.Tests {
                 "-m http.server " + port + " --bind 127.0.0.1") { UseShellExecute = false, RedirectStandardError = true });
         }
 
-        // The keeper and tray that a job started are asked to leave, then ended with whatever
-        // else still runs from this folder.
+        // Whatever a job left running from this folder is ended.
         public void Dispose() {
-            File.WriteAllText(Path.Combine(State, "keeper-exit"), "test");
-            File.WriteAllText(Path.Combine(State, "tray-exit"), "test");
-            Thread.Sleep(1500);
             Process.Start("pkill", "-f " + Dir).WaitForExit();
             try { Directory.Delete(Dir, true); } catch (IOException) { }
         }
