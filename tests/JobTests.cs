@@ -100,7 +100,7 @@ namespace RalneTec.Tests {
                 Assert.Equal(0, rig.Run("start").Code);
                 Assert.False(rig.Exists("h/taltelio-stopped.json"));
                 Assert.True(rig.TaskEnabled("TWatchdog"));
-                Assert.Equal("Running", File.ReadAllText(rig.ServicePath("TDb")));
+                Assert.Equal("Running", rig.Read("home/.ralnetec/services/TDb"));
                 Assert.True(Wait.Until(() => Rig.Listening(port), 15));
                 Assert.Equal(0, rig.Run("quit").Code);
             }
@@ -143,7 +143,7 @@ namespace RalneTec.Tests {
                 Assert.False(rig.TaskEnabled("TWatchdog"));
                 Assert.False(Rig.Listening(port));
                 Assert.True(recorded.WaitForExit(5000));
-                Assert.Equal("Stopped", File.ReadAllText(rig.ServicePath("TDb")));
+                Assert.Equal("Stopped", rig.Read("home/.ralnetec/services/TDb"));
             }
         }
 

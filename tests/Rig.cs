@@ -81,8 +81,6 @@ namespace RalneTec.Tests {
             return r.Code != 0 ? (bool?)null : r.Out.Contains("<Enabled>true</Enabled>");
         }
 
-        public string ServicePath(string name) { return Path.Combine(Home, ".ralnetec", "services", name); }
-
         public static int FreePort() {
             var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
             l.Start();
