@@ -86,8 +86,6 @@ namespace RalneTec
             // itself.
             var previous = StopRecord.Reason(c);
             StopRecord.Write(c, reason);
-            // Forget what was wanted running, so the next start begins fresh.
-            File.Delete(c.State("wanted.json"));
 
             // The switch comes off before anything stops, so the watchdog cannot
             // put Taltelio straight back up.
@@ -110,6 +108,8 @@ namespace RalneTec
                 if (host) Tasks.SetEnabled(c.WatchdogTask, true);
                 return Outcome.Fail("An update started just now. Quit when it has finished.");
             }
+            // Forget what was wanted running, so the next start begins fresh.
+            File.Delete(c.State("wanted.json"));
 
             var failed = new List<string>();
             // An update is never ended here.

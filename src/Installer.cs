@@ -71,7 +71,7 @@ namespace RalneTec {
       string sign = Control.Quote(exe) + " signin --config " + Control.Quote(c.Path_);
       if (!Json.Flag(d, "noSignInEntry", false)) StartupSetting.Register(sign);
       RegisterKeeper(c, exe);
-      if (c.IsHost) {
+      if (c.IsHost && !string.IsNullOrEmpty(c.Home)) {
         Json.Write(Path.Combine(c.Home, "tray-required.json"), new Dict {
           { "stateDir", c.StateDir }, { "exe", exe }, { "config", c.Path_ }
         });
@@ -165,7 +165,7 @@ namespace RalneTec {
       // entry is removed.
       if (!Json.Flag(Json.Read(c.Path_), "noSignInEntry", false))
         StartupSetting.Unregister();
-      if (c.IsHost) File.Delete(Path.Combine(c.Home, "tray-required.json"));
+      if (c.IsHost && !string.IsNullOrEmpty(c.Home)) File.Delete(Path.Combine(c.Home, "tray-required.json"));
       return 0;
     }
   }

@@ -143,9 +143,8 @@ class Config {
     /* Where Stop is recorded: beside host.json on the host, else in the tray's own state
        directory. */
     public string StopRecordPath {
-        // On the host this combines with Home, which IsHost only allows when the gateway task
-        // exists.
-        get { return IsHost ? Path.Combine(Home, "taltelio-stopped.json") : State("stopped.json"); }
+        // A host with no Home, judged by its role alone, keeps it in the state directory too.
+        get { return IsHost && !string.IsNullOrEmpty(Home) ? Path.Combine(Home, "taltelio-stopped.json") : State("stopped.json"); }
     }
 
     /* The installer's switch for whether quitting the tray stops the download page. Read
@@ -386,9 +385,9 @@ static class Schtasks {
         if (Run("/Query /TN " + Control.Quote(name) + " /XML", out xml) != 0) return null;
         var settings = Regex.Match(xml, @"<Settings>[\s\S]*?<Enabled>(true|false)</Enabled>",
             RegexOptions.IgnoreCase);
-        // Settings without an Enabled element read as false, not as null.
-        return settings.Success
-            && string.Equals(settings.Groups[1].Value, "true", StringComparison.OrdinalIgnoreCase);
+        // Settings without an Enabled element read as enabled, the Task Scheduler's default.
+        return !settings.Success
+            || string.Equals(settings.Groups[1].Value, "true", StringComparison.OrdinalIgnoreCase);
     }
 
     public static bool Change(string name, bool on) {

@@ -96,7 +96,7 @@ namespace RalneTec {
             // icon.
             if (!Environment.UserInteractive || FindWindow("Shell_TrayWnd", null) == IntPtr.Zero) return false;
             // The handle is only a probe for access and is closed at once.
-            IntPtr desktop = OpenInputDesktop(0, false, 0x0100);   // DESKTOP_CREATEWINDOW
+            IntPtr desktop = OpenInputDesktop(0, false, 0x0002);   // DESKTOP_CREATEWINDOW
             if (desktop == IntPtr.Zero) return false;
             CloseDesktop(desktop);
             return true;

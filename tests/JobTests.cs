@@ -50,6 +50,8 @@ namespace RalneTec.Tests {
             using (var rig = new Rig()) {
                 rig.Task("TGateway", "/bin/true");
                 rig.Write("template.json", "{\"gatewayTask\":\"TGateway\",\"keeperTask\":\"\",\"pieces\":[{\"id\":\"db\",\"kind\":\"service\",\"service\":\"TDb\"}]}");
+                // A host with no home has nowhere to put tray-required.json, and installs without it.
+                Assert.Equal(0, rig.Run("install", "--role", "host", "--template", rig.Dir + "/template.json").Code);
                 var r = rig.Run("install", "--role", "host", "--home", rig.Dir + "/h", "--template", rig.Dir + "/template.json");
                 Assert.Equal(0, r.Code);
                 Assert.Contains("\"service\":\"TDb\"", rig.Read("st/config.json"));
@@ -144,6 +146,11 @@ namespace RalneTec.Tests {
                 Assert.False(Rig.Listening(port));
                 Assert.True(recorded.WaitForExit(5000));
                 Assert.Equal("Stopped", rig.Read("home/.ralnetec/services/TDb"));
+
+                // A host with no home keeps its stop record beside the settings.
+                rig.Write("st/config.json", "{\"role\":\"host\",\"gatewayTask\":\"TGateway\",\"keeperTask\":\"\"}");
+                Assert.Equal(0, rig.Run("quit", "--reason", "nohome").Code);
+                Assert.Contains("\"reason\":\"nohome\"", rig.Read("st/stopped.json"));
             }
         }
 
