@@ -15,9 +15,9 @@ namespace RalneTec {
             }
             if (!dryRun) {
                 // Every other key is left as it is.
-                Dictionary<string, object> settings = Json.Read(config.Path_);
+                Dictionary<string, object> settings = Json.Read(config.SettingsPath);
                 foreach (KeyValuePair<string, object> pair in changed) settings[pair.Key] = pair.Value;
-                Json.Write(config.Path_, settings);
+                Json.Write(config.SettingsPath, settings);
                 if (!Tasks.Exists(config.KeeperTask)) Installer.RegisterKeeper(config, Versions.Current(config));
             }
             bool complete = Program.HostSetupComplete(config);

@@ -68,12 +68,12 @@ namespace RalneTec {
       File.WriteAllText(Path.Combine(folder, "current.txt"), id);
 
       Config c = Config.Load(configPath);
-      string sign = Control.Quote(exe) + " signin --config " + Control.Quote(c.Path_);
+      string sign = Control.Quote(exe) + " signin --config " + Control.Quote(c.SettingsPath);
       if (!Json.Flag(d, "noSignInEntry", false)) StartupSetting.Register(sign);
       RegisterKeeper(c, exe);
       if (c.IsHost && !string.IsNullOrEmpty(c.Home)) {
         Json.Write(Path.Combine(c.Home, "tray-required.json"), new Dict {
-          { "stateDir", c.StateDir }, { "exe", exe }, { "config", c.Path_ }
+          { "stateDir", c.StateDir }, { "exe", exe }, { "config", c.SettingsPath }
         });
       }
       Json.Write(Path.Combine(folder, "installed.json"), new Dict { { "exe", exe }, { "version", id } });
@@ -91,9 +91,9 @@ namespace RalneTec {
     }
 
     static void Retire(Config c, string id) {
-      bool stale, unknown;
-      Process keeper = Beat.Read(c, "keeper", out stale, out unknown);
-      Process icon = Beat.Read(c, "tray", out stale, out unknown);
+      bool fresh, shown;
+      Process keeper = Beat.Read(c, "keeper", out fresh, out shown);
+      Process icon = Beat.Read(c, "tray", out fresh, out shown);
       // Nothing is signalled when neither process is running an older build, so reinstalling the
       // same build leaves them alone.
       if (!OlderThan(keeper, id) && !OlderThan(icon, id)) return;
@@ -136,13 +136,13 @@ namespace RalneTec {
         trig.Repetition.Interval = "PT1M";
         dynamic action = def.Actions.Create(0);
         action.Path = exe;
-        action.Arguments = "keeper --config " + Control.Quote(c.Path_);
+        action.Arguments = "keeper --config " + Control.Quote(c.SettingsPath);
         // Flag 6 creates or updates the task in place, and logon type 3 matches the principal's
         // interactive-only setting.
         svc.GetFolder("\\").RegisterTaskDefinition(c.KeeperTask, def, 6, null, null, 3, null);
       } catch (Exception ex) {
         Log.Write("keeper task through COM failed (" + ex.Message + "); using schtasks");
-        if (!Schtasks.CreateKeeper(c.KeeperTask, exe, c.Path_))
+        if (!Schtasks.CreateKeeper(c.KeeperTask, exe, c.SettingsPath))
           throw new InvalidOperationException("could not register the keeper task " + c.KeeperTask);
       }
     }
@@ -163,7 +163,7 @@ namespace RalneTec {
       }
       // The settings are read again from disk, so the flag in force now decides whether a sign-in
       // entry is removed.
-      if (!Json.Flag(Json.Read(c.Path_), "noSignInEntry", false))
+      if (!Json.Flag(Json.Read(c.SettingsPath), "noSignInEntry", false))
         StartupSetting.Unregister();
       if (c.IsHost && !string.IsNullOrEmpty(c.Home)) File.Delete(Path.Combine(c.Home, "tray-required.json"));
       return 0;

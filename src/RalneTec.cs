@@ -15,7 +15,7 @@ using System.Web.Script.Serialization;
 namespace RalneTec {
 /* Where things are, per install, decided at install time rather than rediscovering the layout. */
 class Config {
-    public string Path_, /* RalneTec's own settings */
+    public string SettingsPath, /* RalneTec's own settings */
         StateDir;
     public string Role, Home, AppExe, ReleaseLock,
         WatchdogTask, GatewayTask, KeeperTask,
@@ -33,7 +33,7 @@ class Config {
         if (root == null) throw new InvalidOperationException("cannot read the tray settings at " + path);
         /* Every absent key is an older install, not an error: each one falls back to a default. */
         var c = new Config {
-            Path_ = Path.GetFullPath(path),
+            SettingsPath = Path.GetFullPath(path),
             Role = Json.Text(root, "role", "client"),
             Home = Json.Text(root, "home", null),
             AppExe = Json.Text(root, "appExe", null),
@@ -49,7 +49,7 @@ class Config {
             StopSeconds = (int)Json.Number(root, "stopSeconds", 60L),
         };
         // State files live beside the settings file, whatever path was loaded.
-        c.StateDir = Path.GetDirectoryName(c.Path_);
+        c.StateDir = Path.GetDirectoryName(c.SettingsPath);
         object list;
         // A pieces value that is not a list is ignored; an element that is not an object throws
         // InvalidCastException.

@@ -105,7 +105,7 @@ namespace RalneTec {
         public static Process Launch(Config c, string exe, string verb) {
             try {
                 return Process.Start(new ProcessStartInfo(exe, verb + " --config "
-                    + Control.Quote(c.Path_)) {
+                    + Control.Quote(c.SettingsPath)) {
                     UseShellExecute = false, CreateNoWindow = true
                 });
             } catch (System.ComponentModel.Win32Exception error) {
@@ -165,19 +165,19 @@ namespace RalneTec {
         public static void Keep(Config c) {
             DateTime missing = DateTime.MinValue;
             DateTime replaced = DateTime.MinValue;
-            DateTime wanting = DateTime.MinValue;
+            DateTime unwanted = DateTime.MinValue;
             while (!File.Exists(c.State("keeper-exit"))) {
                 Beat.Write(c, "keeper", false);
                 List<Running> all = Inventory.All(c);
                 if (!IconWanted(c, all)) {
                     // The first unwanted pass only starts the clock; the loop ends after 5 s of
                     // continuous unwanted passes.
-                    if (wanting == DateTime.MinValue) wanting = DateTime.UtcNow;
-                    else if ((DateTime.UtcNow - wanting).TotalSeconds >= 5) break;
+                    if (unwanted == DateTime.MinValue) unwanted = DateTime.UtcNow;
+                    else if ((DateTime.UtcNow - unwanted).TotalSeconds >= 5) break;
                     Thread.Sleep(1000);
                     continue;
                 }
-                wanting = DateTime.MinValue;
+                unwanted = DateTime.MinValue;
                 bool fresh;
                 bool shown;
                 Process tray = Beat.Read(c, "tray", out fresh, out shown);

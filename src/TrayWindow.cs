@@ -156,13 +156,13 @@ namespace RalneTec {
                 // The low word of lParam carries the mouse message for this version of the
                 // callback.
                 int kind = (int)m.LParam & 0xFFFF;
-                if (kind == RightUp) Menu_();
+                if (kind == RightUp) ShowMenu();
                 else if (kind == LeftUp) OpenApp();
             }
             base.WndProc(ref m);
         }
 
-        private void Menu_() {
+        private void ShowMenu() {
             // A fresh status line and rows.
             running = Inventory.All(config);
             if (menu != null) menu.Dispose();
