@@ -156,8 +156,7 @@ namespace RalneTec {
       // The keeper task is deleted only through the COM interface, and only when it is known to
       // exist.
       if (!string.IsNullOrEmpty(c.KeeperTask) && Tasks.Exists(c.KeeperTask)) {
-        Type st = Type.GetTypeFromProgID("Schedule.Service");
-        dynamic svc = Activator.CreateInstance(st);
+        dynamic svc = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service"));
         svc.Connect();
         svc.GetFolder("\\").DeleteTask(c.KeeperTask, 0);
       }

@@ -35,7 +35,7 @@ namespace RalneTec {
                 Log.Dir = config.StateDir;
                 switch (command) {
                 case "tray": {
-                    Action tray = () => {
+                    return Single(config, "tray", () => {
                         // Clears a leftover exit request first, or the first tick would end this
                         // new copy at once.
                         File.Delete(config.State("tray-exit"));
@@ -43,12 +43,10 @@ namespace RalneTec {
                         using (new TrayWindow(config)) {
                             System.Windows.Forms.Application.Run();
                         }
-                    };
-                    return Single(config, "tray", tray);
+                    });
                 }
                 case "keeper": {
-                    Action keeper = () => { Supervise.Keep(config); };
-                    return Single(config, "keeper", keeper);
+                    return Single(config, "keeper", () => Supervise.Keep(config));
                 }
                 case "alert":
                     // Only ever started by the keeper when the icon cannot be shown, so

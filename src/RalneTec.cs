@@ -405,12 +405,12 @@ static class Schtasks {
         return Run("/End /TN " + Control.Quote(name), out ignored) == 0;
     }
 
-    /* Re-created from existing parts only: a keeper task that runs every minute. */
+    /* A keeper task that runs every minute. */
     public static bool CreateKeeper(string name, string exe, string config) {
         var run = Control.Quote(exe) + " keeper --config " + Control.Quote(config);
         // Inner quotes are backslash-escaped so the whole command survives as one /TR argument
         // inside the outer quotes.
-        var tr = (run.Replace("\"", "\\\""));
+        var tr = run.Replace("\"", "\\\"");
         string ignored;
         // /F replaces an existing task of the same name; /IT with /RL LIMITED runs it only in the
         // logged-on user's session without elevation.

@@ -101,7 +101,7 @@ namespace RalneTec {
 
         private IconData Data() {
             string tip = "Taltelio";
-            IconData data = new IconData {
+            return new IconData {
                 Size = Marshal.SizeOf(typeof(IconData)),
                 Window = Handle, Id = 1,
                 Flags = FlagIcon | FlagMessage | FlagTip,
@@ -109,7 +109,6 @@ namespace RalneTec {
                 Icon = (Backend() ? on : off).Handle,
                 Tip = tip.Length > 127 ? tip.Substring(0, 127) : tip
             };
-            return data;
         }
 
         private void Show() {
