@@ -9,8 +9,6 @@ using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace RalneTec {
 /* Where things are, per install, decided at install time rather than rediscovering the layout. */

@@ -1,9 +1,5 @@
 using System;
-using System.Drawing.Drawing2D;
-using System.Management;
 using System.Runtime.InteropServices;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace RalneTec
 {

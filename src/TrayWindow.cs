@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
 using System.Drawing;
-using Color = System.Drawing.Color;
-using ToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Collections.Generic;

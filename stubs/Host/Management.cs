@@ -1,6 +1,5 @@
 // A stand-in for Windows' System.Management (WMI), which Mono only has as NotImplementedException:
 // the one query the program makes, the process table with each process's parent, read from /proc.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
