@@ -185,9 +185,9 @@ namespace RalneTec
                 Wait.Until(() => Inventory.Listening(p, out unused).Count == 0, c.StopSeconds);
             }
 
-            bool mightBeFine;
+            bool foreign;
             // Listeners of other programs on the port are never killed, only the piece's own.
-            var copies = Inventory.Listening(p, out mightBeFine);
+            var copies = Inventory.Listening(p, out foreign);
             if (Tasks.Running(p.Task)) Tasks.End(p.Task);
             foreach (var conn in copies) Procs.KillTree(conn);
             // Success means the piece's own check reports it stopped, whatever the steps above

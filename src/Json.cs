@@ -63,7 +63,7 @@ namespace RalneTec
                 }
                 catch (IOException) { if (attempt == 50) throw; }
                 catch (UnauthorizedAccessException) { if (attempt == 50) throw; }
-                System.Threading.Thread.Sleep(20);
+                Thread.Sleep(20);
             }
         }
 

@@ -164,7 +164,7 @@ namespace RalneTec {
         // it for a few seconds.
         public static void Keep(Config c) {
             DateTime missing = DateTime.MinValue;
-            DateTime replaced = DateTime.MinValue;
+            DateTime launched = DateTime.MinValue;
             DateTime unwanted = DateTime.MinValue;
             while (!File.Exists(c.State("keeper-exit"))) {
                 Beat.Write(c, "keeper", false);
@@ -182,7 +182,7 @@ namespace RalneTec {
                 bool shown;
                 Process tray = Beat.Read(c, "tray", out fresh, out shown);
                 if (shown) {
-                    missing = replaced = DateTime.MinValue;
+                    missing = launched = DateTime.MinValue;
                     // A shown icon proves this exe works, so it becomes the fallback.
                     Versions.MarkGood(c, tray.MainModule.FileName);
                 } else if (!DesktopUsable()) {
@@ -208,20 +208,20 @@ namespace RalneTec {
                         && Versions.Exe(c, "good.txt") != null;
                     // Launches are spaced at least 5 s apart, or half of FallbackSeconds when that
                     // is more; with MinValue the first launch is immediate.
-                    bool retry = (DateTime.UtcNow - replaced).TotalSeconds
+                    bool retry = (DateTime.UtcNow - launched).TotalSeconds
                         >= Math.Max(5, c.FallbackSeconds / 2);
                     if (tray != null && !fresh) {
                         // The tray process lives but its heartbeat is stale.
                         Log.Write("tray is not responding; ending it");
                         Procs.KillTree(tray);
-                        replaced = DateTime.MinValue;
+                        launched = DateTime.MinValue;
                     } else if (tray != null && replace && retry) {
                         Procs.KillTree(tray);
                         // Resetting the launch time lets the replacement start on the next pass.
-                        replaced = DateTime.MinValue;
+                        launched = DateTime.MinValue;
                     } else if (tray == null && retry) {
                         Launch(c, replace ? Versions.Exe(c, "good.txt") : Versions.Current(c), "tray");
-                        replaced = DateTime.UtcNow;
+                        launched = DateTime.UtcNow;
                     }
                 }
                 Thread.Sleep(1000);
